@@ -82,6 +82,8 @@ namespace SRRevision
                         sw_version = new string(t_str.ToArray());
                     }
                 }
+
+                sr.Close();
             }
             string src_version = "";
             
@@ -221,6 +223,7 @@ namespace SRRevision
             catch
             {
                 Console.WriteLine("Error writing the SRRevision_prv.h file!!!!");
+                Environment.ExitCode = 1;
             }
         }
 
@@ -259,6 +262,7 @@ namespace SRRevision
             catch
             {
                 Console.WriteLine("Error updating the SRRevision_prv.h file!!!!");
+                Environment.ExitCode = 1;
             }
         }
     }
